@@ -33,15 +33,27 @@ namespace scriptmerger.Pages
             this.txtTargetPath.Text = this.item.output;
             foreach (var folderItem in this.item.folder)
             {
-                var container = new FolderItem(folderItem);
-                container.onSave = this.SaveItem;
-                this.Container.Children.Add(container);
+                this.addFolderItem(folderItem);
             }
 
         }
 
+        private void addFolderItem(ItemFolder folderItem)
+        {
+            var container = new FolderItem(folderItem);
+            container.onSave = this.SaveItem;
+            container.onDelete = () =>
+            {
+                this.item.folder = this.item.folder.Where(p => p != folderItem).ToArray();
+                this.Container.Children.Remove(container);
+                this.SaveItem();
+            };
+            this.Container.Children.Add(container);
+        }
+
         private void SaveItem()
         {
+            this.item.output = this.txtTargetPath.Text;
             JavaScriptSerializer ser = new JavaScriptSerializer();
             var result = ser.Serialize(this.item);
             File.WriteAllText(this.ConfigFilePath, result);
@@ -83,7 +95,14 @@ namespace scriptmerger.Pages
 
         private void btnNewDirectory_Click(object sender, RoutedEventArgs e)
         {
-
+            var folderItem = new ItemFolder
+            {
+                path = "<folderpath>",
+                filter = "*.ts",
+                options = "--no-export"
+            };
+            this.item.folder = this.item.folder.Concat(new[] { folderItem }).ToArray();
+            this.addFolderItem(folderItem);
         }
     }
 }

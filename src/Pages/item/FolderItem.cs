@@ -10,6 +10,8 @@ namespace scriptmerger.Pages.item
     {
         public System.Action onSave;
 
+        public System.Action onDelete;
+
         public FolderItem(ItemFolder item)
         {
             this.item = item;
@@ -45,7 +47,7 @@ namespace scriptmerger.Pages.item
 
         private void btnDelete_Click(object sender, RoutedEventArgs e)
         {
-            
+            onDelete();
         }
     }
 }
