@@ -71,16 +71,21 @@ namespace scriptmerger.Pages
                 this.item = new ScriptFile();
                 this.item.output = "script.ts";
                 this.item.folder = new ItemFolder[] {
-                    new ItemFolder {
-                        path = "<folderpath>",
-                        filter = "*.ts",
-                        options = "--no-export"
-                    }
+                    newFolder()
                 };
                 return;
             }
             var serializer = new JavaScriptSerializer();
             this.item = serializer.Deserialize<ScriptFile>(content);
+        }
+
+        private static ItemFolder newFolder()
+        {
+            return new ItemFolder {
+                path = "<folderpath>",
+                filter = "*.ts",
+                options = "--no-export"
+            };
         }
 
         private void btnBrowse_Click(object sender, RoutedEventArgs e)
@@ -95,12 +100,7 @@ namespace scriptmerger.Pages
 
         private void btnNewDirectory_Click(object sender, RoutedEventArgs e)
         {
-            var folderItem = new ItemFolder
-            {
-                path = "<folderpath>",
-                filter = "*.ts",
-                options = "--no-export"
-            };
+            var folderItem = newFolder();
             this.item.folder = this.item.folder.Concat(new[] { folderItem }).ToArray();
             this.addFolderItem(folderItem);
         }
