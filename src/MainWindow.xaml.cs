@@ -172,7 +172,7 @@ namespace scriptmerger
 
             var outTime = File.GetLastWriteTime(this.outfile);
 
-            if (SourceFiles(0).Max(p => File.GetLastWriteTime(p)) > outTime)
+            if (SourceFiles(0).Max(p => (DateTime?)File.GetLastWriteTime(p)) > outTime)
             {
                 regenerating();
                 return;
@@ -217,10 +217,11 @@ namespace scriptmerger
                     processTemp.StartInfo = processStartInfo;
                     processTemp.EnableRaisingEvents = true;
                     processTemp.OutputDataReceived += ProcessTemp_OutputDataReceived;
+                    processTemp.ErrorDataReceived += ProcessTemp_OutputDataReceived;
 
                     processTemp.Start();
-                    if (this.WindowState != WindowState.Minimized)
-                        processTemp.BeginOutputReadLine();
+                    processTemp.BeginOutputReadLine();
+                    processTemp.BeginErrorReadLine();
                 }
 
                 timer.Interval = TimeSpan.FromSeconds(2);
@@ -263,7 +264,8 @@ namespace scriptmerger
         {
             this.Dispatcher.Invoke(new Action(() =>
             {
-                this.txtReport.Text = e.Data;
+                if (this.WindowState != WindowState.Minimized)
+                    this.txtReport.Text = e.Data;
             }));
         }
 
@@ -274,7 +276,7 @@ namespace scriptmerger
                 return v;
             }
 
-            var after = v.Substring(v.IndexOf("\n"));
+            var after = v.Substring(v.IndexOf("\n", v.IndexOf("declare module")));
             return after.Substring(0, after.LastIndexOf("}"));
         }
     }
