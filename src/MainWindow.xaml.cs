@@ -37,11 +37,11 @@ namespace scriptmerger
         }
 
         DateTime pvTime = DateTime.Now;
-        private void regeneratingCaller(string a)
+        private void regeneratingCaller(string change)
         {
             using (StreamWriter w = File.AppendText(ConfigFilePath + ".log"))
             {
-                w.WriteLine(DateTime.Now.ToString() + "\t" + a);
+                w.WriteLine(DateTime.Now.ToString() + "\t" + change);
             }
 
             if (DateTime.Now - pvTime > TimeSpan.FromSeconds(1))
@@ -145,18 +145,18 @@ namespace scriptmerger
         }
         public List<string> SourceFiles(int num)
         {
-            var PathA = new Uri(
+            var FolderPath = new Uri(
                     new Uri(Path.GetDirectoryName(ConfigFilePath)),
                     ConfigData.folder[num].path
                 );
 
-            var SearchTopLine = Directory.GetFiles(PathA.LocalPath, ConfigData.folder[0].filter, SearchOption.TopDirectoryOnly);
+            var TopDirectoryFiles = Directory.GetFiles(FolderPath.LocalPath, ConfigData.folder[0].filter, SearchOption.TopDirectoryOnly);
 
-            var result = Directory.GetFiles(PathA.LocalPath, ConfigData.folder[0].filter, SearchOption.AllDirectories).Where(p =>
+            var result = Directory.GetFiles(FolderPath.LocalPath, ConfigData.folder[0].filter, SearchOption.AllDirectories).Where(p =>
             {
-                return !(SearchTopLine.Contains(p));
+                return !(TopDirectoryFiles.Contains(p));
             }).ToList();
-            result.AddRange(SearchTopLine);
+            result.AddRange(TopDirectoryFiles);
 
             return result;
         }
